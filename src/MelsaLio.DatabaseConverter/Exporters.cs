@@ -157,7 +157,7 @@ internal static class Exporters
     private static string Literal(object v) => v switch
     {
         DBNull => "NULL",
-        byte[] b => "X'" + Convert.ToHexString(b) + "'",
+        byte[] b => "X'" + BitConverter.ToString(b).Replace("-", "") + "'",
         DateTime dt => "'" + dt.ToString("yyyy-MM-dd HH:mm:ss").Replace("'", "''") + "'",
         bool b => b ? "1" : "0",
         sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal =>

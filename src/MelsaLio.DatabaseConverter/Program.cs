@@ -1,0 +1,14 @@
+using System.Windows.Forms;
+
+namespace MelsaLio.DatabaseConverter;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}
