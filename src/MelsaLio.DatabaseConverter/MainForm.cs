@@ -369,7 +369,7 @@ internal sealed class MainForm : Form
             SetConversionLocked(true);
             UseWaitCursor=true;
             _status.Text="Conversione in corso…";
-            _status.ForeColor=Color.FromArgb(0,102,170);
+            _status.ForeColor=Accent;
             Log("Avvio conversione autorizzata…");
             await Task.Yield();
             _cts=new CancellationTokenSource();
@@ -397,7 +397,7 @@ internal sealed class MainForm : Form
             WriteReport(basePath+"_ConversionReport.html",archive,selected);
             _progress.Style=ProgressBarStyle.Continuous;_progress.Maximum=1000;_progress.Value=1000;
             _status.Text="Conversione completata";
-            _status.ForeColor=Color.FromArgb(24,166,88);
+            _status.ForeColor=Success;
             Log("✔ Report di conversione generato");
             Log("✔ Conversione completata con successo");
             Log("Apertura cartella: "+_destination.Text);
