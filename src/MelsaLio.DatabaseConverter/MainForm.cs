@@ -402,7 +402,7 @@ internal sealed class MainForm : Form
             Log("✔ Conversione completata con successo");
             Log("Apertura cartella: "+_destination.Text);
             conversionCompleted=true;
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe",_destination.Text){UseShellExecute=true});
+            Process.Start(new ProcessStartInfo("explorer.exe",_destination.Text){UseShellExecute=true});
             _allowClose=true;
             Close();
         }
@@ -429,10 +429,10 @@ internal sealed class MainForm : Form
         if(string.IsNullOrWhiteSpace(_conversionId.Text))return;
         var subject=Uri.EscapeDataString("Richiesta autorizzazione MelsaLio Database Converter");
         var body=Uri.EscapeDataString("Buongiorno,\n\ndesidero richiedere il codice di autorizzazione per la conversione.\n\nID Conversione:\n"+_conversionId.Text+"\n\nDATI PER LA FATTURA\nRagione sociale / Intestatario:\nPartita IVA / Codice fiscale:\nCodice SDI oppure PEC:\nIndirizzo:\nTelefono:\n");
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:info@datalab.example?subject="+subject+"&body="+body){UseShellExecute=true});
+        Process.Start(new ProcessStartInfo("mailto:info@datalab.example?subject="+subject+"&body="+body){UseShellExecute=true});
     }
     private void BrowseDestination(){using var d=new FolderBrowserDialog(){SelectedPath=_destination.Text};if(d.ShowDialog(this)==DialogResult.OK)_destination.Text=d.SelectedPath;}
-    private void ShowRemoteHelp(){if(MessageBox.Show(this,"Sono state rilevate anomalie che richiedono una verifica tecnica.\n\nÈ possibile richiedere assistenza remota al laboratorio MelsaLio.\n\nAprire una richiesta email?","Verifica tecnica",MessageBoxButtons.YesNo,MessageBoxIcon.Information)==DialogResult.Yes)System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:info@datalab.example?subject=Richiesta%20assistenza%20archivio%20ForFit"){UseShellExecute=true});}
+    private void ShowRemoteHelp(){if(MessageBox.Show(this,"Sono state rilevate anomalie che richiedono una verifica tecnica.\n\nÈ possibile richiedere assistenza remota al laboratorio MelsaLio.\n\nAprire una richiesta email?","Verifica tecnica",MessageBoxButtons.YesNo,MessageBoxIcon.Information)==DialogResult.Yes)Process.Start(new ProcessStartInfo("mailto:info@datalab.example?subject=Richiesta%20assistenza%20archivio%20ForFit"){UseShellExecute=true});}
 
     private static bool IsRelatedProcessRunning()
     {
